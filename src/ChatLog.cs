@@ -59,7 +59,7 @@ sealed class ChatLog : ScrollableControl
         try
         {
             var path = await Fetch(m.Att);
-            await using var fs = System.IO.File.OpenRead(path);
+            using var fs = System.IO.File.OpenRead(path);
             using var src = Image.FromStream(fs);
             // Fits the preview into 260×200 without ever enlarging it: a 1040×400 picture gives k
             // = min(0.25, 0.5) = 0.25, so 260×100; a 100×50 picture gives k = 1.

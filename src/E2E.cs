@@ -60,7 +60,7 @@ public static class E2E
         // The top bit of the input coordinate is ignored before it is read as a little-endian
         // number.
         uu[31] &= 127;
-        var x1 = Mod(new BigInteger(uu, isUnsigned: true, isBigEndian: false));
+        var x1 = Mod(new BigInteger([.. uu, 0]));
 
         BigInteger x2 = 1, z2 = 0, x3 = x1, z3 = 1;
         // Swaps are deferred: the pairs are exchanged only when the current key bit differs from

@@ -98,7 +98,7 @@ public class PairForm : XpForm
     // więc muszą dać się łatwo czytać, zaznaczyć i skopiować.
     static XpTextBox BigBox(string text, Point at, int width, float size)
     {
-        var b = new XpTextBox(primary: false) { Location = at, Width = width };
+        var b = new XpTextBox(multiline: false) { Location = at, Width = width };
         b.Inner.ReadOnly = true;
         b.InnerFont = new("Consolas", size, FontStyle.Bold);
         b.Text = text;
