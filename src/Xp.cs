@@ -204,3 +204,78 @@ public class XpColorTable : ProfessionalColorTable
     public override Color MenuItemBorder => Xp.Selection;
     public override Color MenuBorder => Xp.ButtonBorder;
 }
+
+/// <summary>Windows XP Luna colours and a vertical gradient helper.</summary>
+public static class Xp
+{
+    public static readonly Color Body = Color.FromArgb(236, 233, 216);
+    public static readonly Color TextBorder = Color.FromArgb(127, 157, 185);
+    public static readonly Color Selection = Color.FromArgb(49, 106, 197);
+    public static readonly Color ButtonBorder = Color.FromArgb(0, 60, 116);
+    /// <summary>Fills r top to bottom through the stops (position 0..1, colour).</summary>
+    public static void VGradient(Graphics g, Rectangle r, params (float, Color)[] stops)
+    {
+        if (r.Width <= 0 || r.Height <= 0) return;
+        using var br = new LinearGradientBrush(r, stops[0].Item2, stops[^1].Item2, LinearGradientMode.Vertical);
+        br.InterpolationColors = new ColorBlend
+        {
+            Positions = stops.Select(s => s.Item1).ToArray(),
+            Colors = stops.Select(s => s.Item2).ToArray()
+        };
+        g.FillRectangle(br, r);
+    }
+}
+
+/// <summary>
+/// The base window: a Tahoma font, the layout unit U derived from it (a 15 px font gives 13), and
+/// the Body panel every form fills.
+/// </summary>
+public class XpForm : Form
+{
+    public int U { get; }
+    public Panel Body { get; } = new() { Dock = DockStyle.Fill, BackColor = Xp.Body };
+    public XpForm()
+    {
+        Font = new Font("Tahoma", 9f);
+        U = Math.Max(8, Font.Height * 13 / 15);
+        BackColor = Xp.Body;
+        Controls.Add(Body);
+    }
+    public void SetBodySize(int w, int h) => ClientSize = new Size(w, h);
+    public bool Resizable
+    {
+        set
+        {
+            FormBorderStyle = value ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
+            MaximizeBox = MinimizeBox = value;
+        }
+    }
+}
+
+/// <summary>A flat button with the dark blue XP border and a light gradient face.</summary>
+public class XpButton : Button
+{
+    private bool _hot;
+    public XpButton()
+    {
+        FlatStyle = FlatStyle.Flat;
+        FlatAppearance.BorderColor = Xp.ButtonBorder;
+        BackColor = Color.White;
+        UseVisualStyleBackColor = false;
+    }
+    protected override void OnMouseEnter(EventArgs e) { _hot = true; Invalidate(); base.OnMouseEnter(e); }
+    protected override void OnMouseLeave(EventArgs e) { _hot = false; Invalidate(); base.OnMouseLeave(e); }
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        Graphics g = e.Graphics;
+        Rectangle r = new(0, 0, Width - 1, Height - 1);
+        Xp.VGradient(g, ClientRectangle, (0f, Color.White),
+            (1f, _hot ? Color.FromArgb(253, 216, 137) : Color.FromArgb(214, 208, 197)));
+        using (var pen = new Pen(Enabled ? Xp.ButtonBorder : Color.FromArgb(201, 199, 186)))
+            g.DrawRectangle(pen, r);
+        if (Focused && ShowFocusCues)
+            ControlPaint.DrawFocusRectangle(g, Rectangle.Inflate(ClientRectangle, -3, -3));
+        TextRenderer.DrawText(g, Text, Font, ClientRectangle, Enabled ? Color.Black : SystemColors.GrayText,
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+    }
+}
