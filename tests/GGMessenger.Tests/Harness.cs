@@ -115,6 +115,16 @@ public sealed class App : IDisposable
         t.Start();
     }
 
+    /// <summary>Runs code that makes controls on that same thread, and waits for it.</summary>
+    public static void OnUiThread(Action a)
+    {
+        Exception? error = null;
+        using ManualResetEventSlim done = new();
+        Starts.Add(() => { try { a(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        done.Wait();
+        if (error != null) throw error;
+    }
+
     readonly ManualResetEventSlim _ended = new();
     public MainForm Main = null!;
     public readonly long Me;
