@@ -373,7 +373,7 @@ public class MainForm : XpForm
                         "Gawędka", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }
             string file = await Updater.DownloadAsync(_conn, info, (done, total) =>
-                BeginInvoke(() => Text = $"Gawędka — aktualizacja {done * 100 / total}%"));
+                Invoke(() => Text = $"Gawędka — aktualizacja {done * 100 / total}%"));
             Text = title;
             // In mode 3 a background download is queued silently for FormClosing.
             if (!manual && _settings.UpdateMode == 3)
