@@ -155,6 +155,8 @@ public sealed class App : IDisposable
 
     public void Dispose()
     {
+        // Under Mono the program may not end when told to right after a modal window closed.
+        Thread.Sleep(300);
         foreach (Form f in Ui.Forms()) if (f is not MainForm && !f.IsDisposed) try { Ui.Post(f, f.Close); } catch { }
         if (Main is { IsDisposed: false }) Ui.Post(Main, () => Ui.Menu(Main, "Zakończ").PerformClick());
         if (!_ended.Wait(10_000)) throw new TimeoutException("program się nie zakończył: " + string.Join(", ", Ui.Forms().Select(f => f.GetType().Name + " " + f.Text)));

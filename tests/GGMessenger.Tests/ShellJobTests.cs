@@ -12,10 +12,6 @@ public class ShellJobTests
     /// <summary>A mouse press on a form (the tray balloons react to it).</summary>
     static void Press(Form f) => Ui.Do(f, () => typeof(Control).GetMethod("OnMouseDown", Hidden)!.Invoke(f, [new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0)]));
 
-    /// <summary>Under Mono the program may not end when it is told to exit right after a modal
-    /// window closed; the tests give it a moment before the App is disposed.</summary>
-    static void Settle() => Thread.Sleep(300);
-
     static void Button(Form f, string text) => Ui.Post(f, () => Ui.All<XpButton>(f).First(b => b.Text == text).PerformClick());
 
     [Fact]
@@ -135,7 +131,6 @@ public class ShellJobTests
         {
             Ui.Click(a0.Main, "Sprawdź aktualizacje…");
             Assert.Contains("(1.0.0)", Ui.Answer("Masz najnowszą wersję"));
-            Settle();
         }
         string update = Path.GetTempFileName();
         byte[] bytes = new byte[300_000];
@@ -159,7 +154,6 @@ public class ShellJobTests
         Assert.EndsWith(file, Ui.Answer("Nie można zainstalować automatycznie"));
         Assert.Equal(bytes, File.ReadAllBytes(file));
         Ui.Do(main, () => Ui.Menu(main, "Pytaj przed pobraniem").PerformClick());
-        Settle();
     }
 
     [Fact]
@@ -195,7 +189,6 @@ public class ShellJobTests
         Rows("  (brak sparowanych telefonów)");
         Button(dv, "Zamknij");
         Ui.Until(() => dv.IsDisposed, what: "zamknięcie listy");
-        Settle();
     }
 
     [Fact]
@@ -216,7 +209,6 @@ public class ShellJobTests
         using Peer p = new(s, b);
         p.Call("call", ("to", me), ("ck", "offer"), ("cid", 7), ("body", ""));
         p.Wait("call", e => J.Str(e, "ck") == "reject" && J.Num(e, "cid") == 7);
-        Settle();
     }
 
     [Fact]
@@ -226,6 +218,5 @@ public class ShellJobTests
         using App app = new(s, s.Users[0]);
         Ui.Click(app.Main, "O programie");
         Assert.StartsWith("Gawędka 1.0.0\n", Ui.Answer("Gawędka", caption: "O programie"));
-        Settle();
     }
 }
