@@ -37,7 +37,7 @@ public class ChatForm : XpForm
         _peerStatus = status; _peerDesc = desc;
         int u = U;
         StartPosition = FormStartPosition.CenterParent;
-        SetBodySize(u * 29, u * 25);
+        SetBodySize(u * 48, u * 25); // sześć przycisków w jednym rzędzie
         MinimumSize = new Size(u * 20, u * 16);
         UpdateTitle();
 
@@ -109,7 +109,7 @@ public class ChatForm : XpForm
             {
                 string path = await Files.DownloadAsync(_conn, a, (done, total) =>
                     BeginInvoke(() => Text = $"{_settings.NameOf(_peer)} — pobieranie {done * 100 / total}%"));
-                UpdateTitle();
+                BeginInvoke(UpdateTitle); // po zaległych napisach z postępem
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch (Exception ex)
@@ -319,7 +319,7 @@ public class ChatForm : XpForm
             }
             string id = await Files.UploadAsync(_conn, _peer, name, data, (done, total) =>
                 BeginInvoke(() => Text = $"{_settings.NameOf(_peer)} — wysyłanie {done * 100 / total}%"));
-            UpdateTitle();
+            BeginInvoke(UpdateTitle); // po zaległych napisach z postępem
             string body = Attach.Build(caption, id, data.Length, Files.IsImageName(name), name, keyTok);
             var a = Attach.Parse(body);
             if (a != null)
