@@ -37,7 +37,8 @@ static class Sounds
 
     private static void Play(params (int Hz, int Ms)[] notes)
     {
-        if (!Enabled) return;
+        // Without a sound card Mono's player never returns, so there is nothing to play on.
+        if (!Enabled || Environment.OSVersion.Platform == PlatformID.Unix && !Directory.Exists("/dev/snd")) return;
         new Thread(() =>
         {
             try

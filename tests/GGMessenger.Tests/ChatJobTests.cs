@@ -25,12 +25,9 @@ public class ChatJobTests
         return m!;
     }
 
-    static int _outer;   // how deep the UI thread's stack is in the program's own message loop
-    static int Depth(App app) => Ui.Get(app.Main, () => new System.Diagnostics.StackTrace().FrameCount);
 
     static void Select(App app, long row)
     {
-        _outer = Depth(app);
         var list = Ui.Field<ListBox>(app.Main, "_list");
         Ui.Until(() => Ui.Get(list, () => list.Items.Contains(row)), what: "wiersz " + row);
         Ui.Do(list, () => list.SelectedItem = row);
@@ -39,8 +36,6 @@ public class ChatJobTests
     /// <summary>"Rozmowa" on the row, as a user opens a chat.</summary>
     static ChatForm Open(App app, long row)
     {
-        // Mono's SoundPlayer spins for ever without a sound card: "Dźwięki" off
-        Ui.Do(app.Main, () => Ui.Menu(app.Main, "Dźwięki").Checked = false);
         Select(app, row);
         Ui.Click(app.Main, "Rozmowa");
         var chats = Ui.Field<Dictionary<long, ChatForm>>(app.Main, "_chats");
@@ -55,14 +50,6 @@ public class ChatJobTests
         Ui.Field<XpButton>(f, "_send").PerformClick();
     });
 
-    /// <summary>Ui.Answer, then waits until the box's own message loop has ended: under Mono it runs on
-    /// until some window message comes, and if its owner's closing comes first it waits for the
-    /// program's end and takes that from the main loop.</summary>
-    static void Answer(App app, string part, DialogResult r = DialogResult.OK, string caption = "Gawędka")
-    {
-        Ui.Answer(part, r, caption);
-        Ui.Until(() => Depth(app) <= _outer, what: "koniec okna komunikatu");
-    }
 
     static (byte[] Priv, uint Kid) Register(Peer p)
     {
@@ -182,7 +169,7 @@ public class ChatJobTests
         Ui.Post(chat, () => ((Action<Attach>)V(Log(chat), "AttachmentClicked")!)(card));
         Ui.Until(() => File.Exists(path) && File.ReadAllText(path) == "list", what: "pobrany plik");
         Ui.Get(chat, () => 0);   // Process.Start has run; under Mono it fails into a message box
-        if (Ui.Forms().Any(f => f.GetType().Name.Contains("MessageBox"))) Answer(app, "");
+        if (Ui.Forms().Any(f => f.GetType().Name.Contains("MessageBox"))) Ui.Answer("");
     }
 
     [Fact]
@@ -219,9 +206,9 @@ public class ChatJobTests
         long other = J.Num(pa.Call("group_create", ("name", "Obca"), ("members", new[] { me })), "group");
         Select(app, -other);
         Ui.Click(app.Main, "Dodaj osobę do grupy…");
-        Answer(app, "Tylko właściciel grupy może dodawać osoby.");
+        Ui.Answer("Tylko właściciel grupy może dodawać osoby.");
         Ui.Click(app.Main, "Opuść grupę");
-        Answer(app, "Opuścić grupę „Obca”?", DialogResult.Yes);
+        Ui.Answer("Opuścić grupę „Obca”?", DialogResult.Yes);
         var list = Ui.Field<ListBox>(app.Main, "_list");
         Ui.Until(() => !Ui.Get(list, () => list.Items.Contains(-other)), what: "grupa znika");
         Assert.Equal([a], pa.Call("group_list").GetProperty("groups").EnumerateArray()
@@ -243,7 +230,7 @@ public class ChatJobTests
         {
             var f = Open(app, row);
             Ui.Post(f, () => Ui.Field<XpButton>(f, "_sec").PerformClick());
-            Answer(app, part, caption: caption);
+            Ui.Answer(part, caption: caption);
         }
         Keys(a, "Telefon: " + E2E.Fingerprint(E2ESession.MyPub!, E2E.PublicKey(priv)), "Szyfrowanie end-to-end");
         Keys(b, "Ten rozmówca nie ma jeszcze kluczy szyfrowania", "Szyfrowanie end-to-end");

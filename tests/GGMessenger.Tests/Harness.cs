@@ -230,6 +230,8 @@ public static class Ui
         var box = Wait<Form>(f => f.Visible && f.GetType().Name.Contains("MessageBox") && f.Text == caption && Text(f).Contains(part));
         string text = Text(box);
         Do(box, () => { box.DialogResult = answer; box.Close(); });
+        // Under Mono the box's own message loop ends only at the next message on its thread.
+        if (Forms().FirstOrDefault(f => !f.IsDisposed && f.IsHandleCreated) is { } any) Do(any, () => { });
         return text;
     }
 
