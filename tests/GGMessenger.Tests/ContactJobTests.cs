@@ -145,6 +145,8 @@ public class ContactJobTests
         using App app = new(s, me);
         string pic = Path.Combine(Path.GetTempPath(), "ggm-avatar-" + me + ".png");
         File.WriteAllBytes(pic, Png(300, 200));
+        // Mono's file dialog hangs when the last folder it remembers is gone (a removed checkout).
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "mwf_config"));
         Ui.Click(app.Main, "Mój awatar…");
         var d = Ui.WaitTitle("Wybierz zdjęcie na awatar");   // Mono's file dialog is a form
         Ui.Do(d, () =>
@@ -153,6 +155,7 @@ public class ContactJobTests
             Ui.All<Button>(d).First(b => b.Text == "Open").PerformClick();
         });
         Ui.Answer("Awatar ustawiony.");
+        File.Delete(pic);
         p.Wait("avatar", e => J.Num(e, "num") == me && J.Num(e, "av") > 0);
         byte[] png = Convert.FromBase64String(J.Str(p.Call("avatar_get", ("num", me)), "data"));
         using (var img = Image.FromStream(new MemoryStream(png)))
