@@ -130,7 +130,7 @@ public class MainForm : XpForm
             e.Graphics.DrawLine(p, 0, tools.Height - 1, tools.Width, tools.Height - 1);
         };
 
-        MenuStrip menu = new() { Renderer = new ToolStripProfessionalRenderer(new XpColorTable()), BackColor = Xp.Body, Dock = DockStyle.Top };
+        MenuStrip menu = new() { Renderer = new ToolStripProfessionalRenderer(new XpColorTable()), BackColor = Xp.Body, Dock = DockStyle.Top, LayoutStyle = ToolStripLayoutStyle.Flow };
         ToolStripMenuItem mProgram = new("Gawędka");
         ToolStripMenuItem mStatus = new("Status");
         // The same status items are built again for the status-bar popup. Each item sets _myStatus

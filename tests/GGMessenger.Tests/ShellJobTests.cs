@@ -216,6 +216,8 @@ public class ShellJobTests
     {
         using Server s = new(1);
         using App app = new(s, s.Users[0]);
+        // At the opening size the menu bar shows "Pomoc" rather than hiding it past its edge.
+        Assert.True(Ui.Get(app.Main, () => Ui.Menu(app.Main, "Pomoc") is var m && m.Placement == ToolStripItemPlacement.Main && m.Owner.ClientRectangle.Contains(m.Bounds)));
         Ui.Click(app.Main, "O programie");
         Assert.StartsWith("Gawędka 1.0.0\n", Ui.Answer("Gawędka", caption: "O programie"));
     }
