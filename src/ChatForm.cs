@@ -311,7 +311,7 @@ public class ChatForm : XpForm
             byte[] plain = data;
             string keyTok = "";
             // gdy rozmówca ma klucze: zawartość pliku wychodzi zaszyfrowana, klucz dojeżdża razem z załącznikiem
-            if (await E2ESession.HasKeys(_conn, new[] { _peer }))
+            if (await E2ESession.HasKeys(_conn, _peer > 0 ? new long[] { _peer } : (_groupMembers?.Invoke() ?? Array.Empty<long>())))
             {
                 var fk = E2E.NewFileKey();
                 data = E2E.SealFile(fk, plain);

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Drawing.Imaging;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 
 namespace GGMessenger.Tests;
 
@@ -180,7 +181,11 @@ public class ChatJobTests
         Peer.Befriend(s, me, a);
         Peer.Befriend(s, me, b);
         using Peer pa = new(s, a), pb = new(s, b);
+        var (priv, kid) = Register(pa);
+        Register(pb);
         using App app = new(s, me);
+        var key = AppKey(pa, me);
+        string Opened(JsonElement e) => Encoding.UTF8.GetString(E2E.Open(J.Str(e, "body"), kid, priv, key.Pub));
         Select(app, a);   // the contacts are in
 
         Ui.Click(app.Main, "Nowa grupa…");
@@ -200,8 +205,16 @@ public class ChatJobTests
         Ui.Prompt("Dodaj osobę do grupy", b.ToString());
         pb.Wait("group");
         Say(chat, "Dzień dobry");
-        foreach (var p in new[] { pa, pb })
-            p.Wait("msg", e => J.Num(e, "group") == gid && J.Str(e, "body") == "Dzień dobry");
+        Assert.Equal("Dzień dobry", Opened(pa.Wait("msg", e => J.Num(e, "group") == gid)));
+        pb.Wait("msg", e => J.Num(e, "group") == gid);
+        // every member has keys, so a dropped file goes encrypted as in a one-to-one chat
+        string doc = Path.Combine(Path.GetTempPath(), "ggm-grupa.txt");
+        File.WriteAllText(doc, "dla grupy");
+        Ui.Do(chat, () => chat.GetType().GetMethod("OnDragDrop", Any)!.Invoke(chat,
+            [new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { doc }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]));
+        var att = Attach.Parse(Opened(pa.Wait("msg", e => J.Num(e, "group") == gid)))!;
+        byte[] blob = pa.Call("file_get", ("fid", att.Fid), ("off", 0), ("len", att.Size)).GetProperty("data").GetBytesFromBase64();
+        Assert.Equal("dla grupy", Encoding.UTF8.GetString(E2E.OpenFile(E2E.KeyFromToken(att.Key)!, blob)));
 
         long other = J.Num(pa.Call("group_create", ("name", "Obca"), ("members", new[] { me })), "group");
         Select(app, -other);
