@@ -707,11 +707,18 @@ public class MainForm : XpForm
             Button ok = new() { Text = "Zamknij", Left = 140, Top = 180, Width = 110, DialogResult = DialogResult.Cancel };
             ub.Click += async (_, _) =>
             {
-                if (lb.SelectedIndex < 0) return;
-                long n = nums[lb.SelectedIndex];
-                await _conn.CallAsync(new Dictionary<string, object?> { ["cmd"] = "unblock", ["num"] = n });
-                // Both removals use the same index, which keeps the list box and nums aligned.
-                nums.RemoveAt(lb.SelectedIndex); lb.Items.RemoveAt(lb.SelectedIndex);
+                int i = lb.SelectedIndex;
+                if (i < 0) return;
+                long n = nums[i];
+                try
+                {
+                    var r = await _conn.CallAsync(new Dictionary<string, object?> { ["cmd"] = "unblock", ["num"] = n });
+                    if (!J.Ok(r)) { MessageBox.Show(f, J.Str(r, "err"), "Gawędka"); return; }
+                }
+                catch (Exception ex) { MessageBox.Show(f, ex.Message, "Gawędka"); return; }
+                // Both removals use the index read before the call, which keeps the list box and
+                // nums aligned even when the selection moved meanwhile.
+                nums.RemoveAt(i); lb.Items.RemoveAt(i);
             };
             f.Controls.AddRange([lb, ub, ok]);
             f.CancelButton = ok;

@@ -171,8 +171,8 @@ public class ContactJobTests
     [Fact]
     public void HideShowBlockAndUnblockFromTheBlockedList()
     {
-        using Server s = new(2);
-        long me = s.Users[0], a = s.Users[1];
+        using Server s = new(3);
+        long me = s.Users[0], a = s.Users[1], b = s.Users[2];
         Peer.Befriend(s, me, a);
         // My account's second connection gets every message that reaches me; logged in before the
         // contact, so the contact's presence events start with what the program does.
@@ -189,15 +189,18 @@ public class ContactJobTests
         Ui.Answer("Zablokować " + a, DialogResult.Yes);
         Sees(p, me, "offline");
         p.Call("msg", ("to", me), ("body", "nie"), ("cid", 1));
+        mine.Call("block", ("num", b));
 
         Ui.Click(m, "Zablokowani…");
         var f = Ui.WaitTitle("Zablokowani");
         var lb = Ui.Get(f, () => Ui.All<ListBox>(f).First());
-        Assert.Equal([a.ToString()], Ui.Get(f, () => lb.Items.Cast<string>().ToList()));
-        Ui.Do(f, () => { lb.SelectedIndex = 0; Ui.All<Button>(f).First(b => b.Text == "Odblokuj").PerformClick(); });
+        Assert.Equal([a.ToString(), b.ToString()], Ui.Get(f, () => lb.Items.Cast<string>().ToList()));
+        // the user moves to the next row while the first one is being unblocked
+        Ui.Do(f, () => { lb.SelectedIndex = 0; Ui.All<Button>(f).First(x => x.Text == "Odblokuj").PerformClick(); lb.SelectedIndex = 1; });
         Sees(p, me, "available");
-        Ui.Until(() => Ui.Get(f, () => lb.Items.Count) == 0, what: "pusta lista zablokowanych");
-        Ui.Do(f, () => Ui.All<Button>(f).First(b => b.Text == "Zamknij").PerformClick());
+        Ui.Until(() => Ui.Get(f, () => lb.Items.Count) == 1, what: "jeden zablokowany");
+        Assert.Equal([b.ToString()], Ui.Get(f, () => lb.Items.Cast<string>().ToList()));
+        Ui.Do(f, () => Ui.All<Button>(f).First(x => x.Text == "Zamknij").PerformClick());
         p.Call("msg", ("to", me), ("body", "tak"), ("cid", 2));
         Assert.Equal("tak", J.Str(mine.Wait("msg"), "body"));   // "nie" never came
         Ui.Wait<ChatForm>();
