@@ -144,9 +144,10 @@ public static class E2ESession
     private static Dictionary<string, string> LoadPins()
     {
         // A missing or unparsable pin file counts as empty, so the next new pin rewrites it with
-        // only the pins known from then on.
+        // only the pins known from then on; one that cannot be read now fails this message
+        // instead, so its pins are not overwritten.
         try { return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PinFile)) ?? []; }
-        catch { return []; }
+        catch (Exception e) when (e is FileNotFoundException or JsonException) { return []; }
     }
 
     public static async Task<(string Text, bool Sealed)> Unseal(Conn c, long from, string body)

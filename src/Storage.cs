@@ -33,8 +33,9 @@ public static class PinStore
         lock (typeof(PinStore))
         {
             Dictionary<string, string> pins;
+            // A file that cannot be read now fails this check instead of counting as empty.
             try { pins = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PinFile)) ?? []; }
-            catch { pins = []; }
+            catch (Exception e) when (e is FileNotFoundException or JsonException) { pins = []; }
             if (pins.TryGetValue(server, out var old)) return old == hex;
             pins[server] = hex;
             File.WriteAllText(PinFile, JsonSerializer.Serialize(pins));
