@@ -244,7 +244,7 @@ public sealed class CallHost : IDisposable
         {
             ( string json, bool secure ) = await E2ESession.Unseal( _conn, from, body );
             // An unparseable body leaves obj null, but the signal is still posted.
-            try { obj = JsonDocument.Parse( json ).RootElement.Clone(); } catch { }
+            try { using var doc = JsonDocument.Parse( json ); obj = doc.RootElement.Clone(); } catch { }
             Post( new { t = "secure", peer = from, on = secure });    // pasek bezpieczeństwa w oknie rozmowy
         }
         // The name goes before the signal so the page already knows who is calling.

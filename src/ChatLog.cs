@@ -125,7 +125,7 @@ sealed class ChatLog : ScrollableControl
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) _anim.Dispose();
+        if (disposing) { _anim.Dispose(); _bold?.Dispose(); foreach (var m in _msgs) m.Thumb?.Dispose(); }
         base.Dispose(disposing);
     }
 
@@ -296,7 +296,7 @@ sealed class ChatLog : ScrollableControl
     protected override void OnFontChanged(EventArgs e)
     {
         // The bold font is rebuilt from the new font on its next use.
-        _bold = null;
+        _bold?.Dispose(); _bold = null;
         // Every cached layout depends on the font's measurements.
         foreach (var m in _msgs) m.LayoutWidth = -1;
         base.OnFontChanged(e);

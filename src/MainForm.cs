@@ -267,6 +267,8 @@ public class MainForm : XpForm
             FillStatusItems(menu.Items);
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Zmień opis…", null, (_, _) => EditDesc());
+            // Released once closed, after the clicked item's handler has run.
+            menu.Closed += (_, _) => BeginInvoke(() => { foreach (ToolStripItem i in menu.Items) i.Image?.Dispose(); menu.Dispose(); });
             // The popup is rebuilt on every click. It opens upward because the status bar is
             // docked at the bottom of the window.
             menu.Show(_statusBar, new Point(0, 0), ToolStripDropDownDirection.AboveRight);
