@@ -45,6 +45,10 @@ public class ChatJobTests
         return f!;
     }
 
+    /// <summary>Files dropped on the chat window, as from a file manager.</summary>
+    static void Drop(ChatForm f, params string[] files) => Ui.Do(f, () => f.GetType().GetMethod("OnDragDrop", Any)!.Invoke(f,
+        [new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]));
+
     static void Say(ChatForm f, string text) => Ui.Do(f, () =>
     {
         Ui.Field<XpTextBox>(f, "_input").Text = text;
@@ -143,8 +147,7 @@ public class ChatJobTests
         string doc = Path.Combine(Path.GetTempPath(), "ggm-zał.txt"), photo = Path.ChangeExtension(doc, ".png");
         File.WriteAllText(doc, "tajne");
         File.WriteAllBytes(photo, png.ToArray());
-        Ui.Do(chat, () => chat.GetType().GetMethod("OnDragDrop", Any)!.Invoke(chat,
-            [new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { doc, photo }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]));
+        Drop(chat, doc, photo);
         var a = Got();
         byte[] blob = p.Call("file_get", ("fid", a.Fid), ("off", 0), ("len", a.Size)).GetProperty("data").GetBytesFromBase64();
         Assert.Equal("tajne", Encoding.UTF8.GetString(E2E.OpenFile(E2E.KeyFromToken(a.Key)!, blob)));
@@ -210,8 +213,7 @@ public class ChatJobTests
         // every member has keys, so a dropped file goes encrypted as in a one-to-one chat
         string doc = Path.Combine(Path.GetTempPath(), "ggm-grupa.txt");
         File.WriteAllText(doc, "dla grupy");
-        Ui.Do(chat, () => chat.GetType().GetMethod("OnDragDrop", Any)!.Invoke(chat,
-            [new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { doc }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)]));
+        Drop(chat, doc);
         var att = Attach.Parse(Opened(pa.Wait("msg", e => J.Num(e, "group") == gid)))!;
         byte[] blob = pa.Call("file_get", ("fid", att.Fid), ("off", 0), ("len", att.Size)).GetProperty("data").GetBytesFromBase64();
         Assert.Equal("dla grupy", Encoding.UTF8.GetString(E2E.OpenFile(E2E.KeyFromToken(att.Key)!, blob)));
