@@ -45,7 +45,7 @@ public static class Avatars
         if( ver == 0 )
         {
             // The callback runs only if something was actually removed.
-            if( Cache.Remove( num, out var logo ) ) { logo.img.Dispose(); changed(); }
+            if( Cache.Remove( num, out var removed ) ) { removed.img.Dispose(); changed(); }
             return;
         }
         if( Cache.TryGetValue( num, out var have ) && have.ver == ver ) return;

@@ -105,9 +105,9 @@ public sealed class CallHost : IDisposable
             {
                 // Only the microphone is allowed, and only for the page's own origin; every other
                 // permission is denied.
-                bool loc = e.PermissionKind == CoreWebView2PermissionKind.Microphone
+                bool allow = e.PermissionKind == CoreWebView2PermissionKind.Microphone
                     && e.Uri.StartsWith( "https://gawedka.call/" );
-                e.State = loc ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+                e.State = allow ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
             };
             // Navigation away from the virtual host is cancelled, and new windows are swallowed.
             c.NavigationStarting += ( _, e ) => { if( !e.Uri.StartsWith( "https://gawedka.call/" ) ) e.Cancel = true; };

@@ -159,18 +159,18 @@ public static class E2ESession
         {
             var sender = E2E.SenderKid(body) ?? throw new CryptographicException("zła koperta");
             var keys = await KeysOf(c, [from]);
-            var mine = keys[from].FirstOrDefault(x => x.Kid == sender);
+            var senderKey = keys[from].FirstOrDefault(x => x.Kid == sender);
             // The cached list may predate a newly registered sender device, so an unknown kid is
             // retried once with a forced fetch.
-            if (mine == null) { mine = (await KeysOf(c, [from], true))[from].FirstOrDefault(x => x.Kid == sender); }
-            if (mine == null) throw new CryptographicException("nieznane urządzenie nadawcy");
+            if (senderKey == null) { senderKey = (await KeysOf(c, [from], true))[from].FirstOrDefault(x => x.Kid == sender); }
+            if (senderKey == null) throw new CryptographicException("nieznane urządzenie nadawcy");
             await _lock.WaitAsync();
             try
             {
                 var pins = LoadPins();
                 // Pins are keyed by number and kid, for example "12345_3", and store the base64
                 // public key.
-                string key = $"{from}_{mine.Kid}", b64 = Convert.ToBase64String(mine.Pub);
+                string key = $"{from}_{senderKey.Kid}", b64 = Convert.ToBase64String(senderKey.Pub);
                 // A different key for an already pinned device is rejected before Open is tried;
                 // the same key passes.
                 if (pins.TryGetValue(key, out var old) && old != b64)
@@ -184,7 +184,7 @@ public static class E2ESession
                 }
             }
             finally { _lock.Release(); }
-            return (Encoding.UTF8.GetString(E2E.Open(body, _kid, _priv, mine.Pub)), true);
+            return (Encoding.UTF8.GetString(E2E.Open(body, _kid, _priv, senderKey.Pub)), true);
         }
         catch (Exception ex)
         {

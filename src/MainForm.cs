@@ -705,9 +705,9 @@ public class MainForm : XpForm
             // Rows are added in the same order as nums, so a row index is also an index into nums.
             // The number is added in brackets only when an alias differs from it.
             foreach (var n in nums) lb.Items.Add(_settings.NameOf(n) + (_settings.NameOf(n) != n.ToString() ? $" ({n})" : ""));
-            Button ub = new() { Text = "Odblokuj", Left = 10, Top = 180, Width = 110 };
-            Button ok = new() { Text = "Zamknij", Left = 140, Top = 180, Width = 110, DialogResult = DialogResult.Cancel };
-            ub.Click += async (_, _) =>
+            Button unblock = new() { Text = "Odblokuj", Left = 10, Top = 180, Width = 110 };
+            Button close = new() { Text = "Zamknij", Left = 140, Top = 180, Width = 110, DialogResult = DialogResult.Cancel };
+            unblock.Click += async (_, _) =>
             {
                 int i = lb.SelectedIndex;
                 if (i < 0) return;
@@ -722,8 +722,8 @@ public class MainForm : XpForm
                 // nums aligned even when the selection moved meanwhile.
                 nums.RemoveAt(i); lb.Items.RemoveAt(i);
             };
-            f.Controls.AddRange([lb, ub, ok]);
-            f.CancelButton = ok;
+            f.Controls.AddRange([lb, unblock, close]);
+            f.CancelButton = close;
             f.ShowDialog(this);
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Gawędka"); }
@@ -815,10 +815,10 @@ public class MainForm : XpForm
         CheckedListBox lb = new() { Left = 10, Top = 80, Width = 300, Height = 220, CheckOnClick = true };
         foreach (var k in friends) lb.Items.Add(_settings.NameOf(k) + (_settings.NameOf(k) != k.ToString() ? $" ({k})" : ""));
         Button ok = new() { Text = "Utwórz", Left = 130, Top = 315, Width = 85, DialogResult = DialogResult.OK };
-        Button ko = new() { Text = "Anuluj", Left = 225, Top = 315, Width = 85, DialogResult = DialogResult.Cancel };
+        Button cancel = new() { Text = "Anuluj", Left = 225, Top = 315, Width = 85, DialogResult = DialogResult.Cancel };
         f.Controls.AddRange([new Label { Text = "Nazwa grupy:", Left = 10, Top = 8, AutoSize = true }, tb,
-            new Label { Text = "Kto ma w niej być:", Left = 10, Top = 62, AutoSize = true }, lb, ok, ko]);
-        f.AcceptButton = ok; f.CancelButton = ko;
+            new Label { Text = "Kto ma w niej być:", Left = 10, Top = 62, AutoSize = true }, lb, ok, cancel]);
+        f.AcceptButton = ok; f.CancelButton = cancel;
         if (f.ShowDialog(this) != DialogResult.OK) return;
         var members = lb.CheckedIndices.Cast<int>().Select(i => friends[i]).ToList();
         // Validation happens after the dialog closes; an empty name or no members cancels without
@@ -1006,16 +1006,16 @@ public class MainForm : XpForm
     {
         // Prosta konwersja HSL → RGB: kwadrat o barwie zależnej od numeru.
         double h = hue / 60.0;
-        // Lightness is fixed, and m lifts every channel. Example: hue 90 gives h 1.5 and chroma2
+        // Lightness is fixed, and m lifts every channel. Example: hue 90 gives h 1.5 and chroma
         // 0.22, so case 1 gives (0.22, 0.44, 0); adding 0.35 gives RGB (145, 201, 89).
-        double l = 0.44, chroma2 = l * (1 - Math.Abs(h % 2 - 1));
-        var (r, gg2, b) = (int)h switch
+        double l = 0.44, chroma = l * (1 - Math.Abs(h % 2 - 1));
+        var (r, g, b) = (int)h switch
         {
-            0 => (l, chroma2, 0.0), 1 => (chroma2, l, 0.0), 2 => (0.0, l, chroma2),
-            3 => (0.0, chroma2, l), 4 => (chroma2, 0.0, l), _ => (l, 0.0, chroma2),
+            0 => (l, chroma, 0.0), 1 => (chroma, l, 0.0), 2 => (0.0, l, chroma),
+            3 => (0.0, chroma, l), 4 => (chroma, 0.0, l), _ => (l, 0.0, chroma),
         };
         const double m = 0.35;
-        return Color.FromArgb((int)((r + m) * 255), (int)((gg2 + m) * 255), (int)((b + m) * 255));
+        return Color.FromArgb((int)((r + m) * 255), (int)((g + m) * 255), (int)((b + m) * 255));
     }
 
     /// <summary>Wiersz kontaktu: ikona statusu, awatar, nazwa pogrubiona i pod nią opis lub czas ostatniej obecności.</summary>
@@ -1032,15 +1032,15 @@ public class MainForm : XpForm
         Graphics g = e.Graphics;
         using (SolidBrush bg = new(selected ? Xp.Selection : Color.White)) g.FillRectangle(bg, e.Bounds);
 
-        int icon2 = (int)(Font.Height * 1.3);
+        int icon = (int)(Font.Height * 1.3);
         // This vertical margin is reused as horizontal padding around the icon and avatar.
         // Example: a 38 px row with a 16 px icon gives 11, so the icon sits at x+11, the 32 px
         // avatar at x+38 and the text 11 px past the avatar.
-        int iconTop2 = (e.Bounds.Height - icon2) / 2;
-        Icons.Draw(g, new Rectangle(e.Bounds.X + iconTop2, e.Bounds.Y + iconTop2, icon2, icon2), Icons.ForStatus(status));
+        int iconTop = (e.Bounds.Height - icon) / 2;
+        Icons.Draw(g, new Rectangle(e.Bounds.X + iconTop, e.Bounds.Y + iconTop, icon, icon), Icons.ForStatus(status));
 
         int avSize = e.Bounds.Height - 6;
-        Rectangle aRect = new(e.Bounds.X + iconTop2 * 2 + icon2, e.Bounds.Y + 3, avSize, avSize);
+        Rectangle aRect = new(e.Bounds.X + iconTop * 2 + icon, e.Bounds.Y + 3, avSize, avSize);
         DrawAvatar(g, aRect, num, title, status == "offline");
 
         // The fonts are created on the first paint and reused afterwards.
@@ -1048,7 +1048,7 @@ public class MainForm : XpForm
         _small ??= new Font("Tahoma", 7.5f);
         Color name = selected ? Color.White : status == "offline" ? Color.Gray : Color.Black;
         Color meta = selected ? Color.FromArgb(220, 230, 250) : Color.FromArgb(90, 90, 90);
-        int tx = aRect.Right + iconTop2, tw = e.Bounds.Right - tx - 4;
+        int tx = aRect.Right + iconTop, tw = e.Bounds.Right - tx - 4;
         // Online rows show the description. Offline contacts show their last-seen text instead,
         // and offline groups show nothing.
         string suffix = status != "offline" ? desc

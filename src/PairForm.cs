@@ -47,39 +47,39 @@ public class PairForm : XpForm
         Text = "Parowanie telefonu";
         StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false;
-        var h1 = U;
-        SetBodySize(h1 * 32, h1 * 21);
+        var u = U;
+        SetBodySize(u * 32, u * 21);
 
         var info = new Label
         {
-            Location = new(h1, h1), Size = new(h1 * 30, h1 * 3), AutoSize = false,
+            Location = new(u, u), Size = new(u * 30, u * 3), AutoSize = false,
             Text = $"Na telefonie „{label}” wpisz sam kod i wybierz Połącz. Kod działa " +
                    "5 minut i tylko raz."
         };
         var codeLabel = new Label
         {
             Text = "Kod:",
-            Location = new(h1, h1 * 5),
+            Location = new(u, u * 5),
             AutoSize = true
         };
         // A six-character code is split for reading, e.g. "123456" is shown as "123 456"; other
         // lengths are shown unchanged.
-        var codeBox = BigBox(code.Length == 6 ? code.Insert(3, " ") : code, new(h1 * 5, h1 * 4 + h1 / 2), h1 * 12, 24f);
+        var codeBox = BigBox(code.Length == 6 ? code.Insert(3, " ") : code, new(u * 5, u * 4 + u / 2), u * 12, 24f);
         var fpLabel = new Label
         {
-            Location = new(h1, h1 * 9), Size = new(h1 * 30, h1 * 2), AutoSize = false,
+            Location = new(u, u * 9), Size = new(u * 30, u * 2), AutoSize = false,
             Text = "Odcisk serwera. Telefon go pokaże i poprosi o porównanie; " +
                    "jeśli się różni, nie potwierdzaj:"
         };
-        var fpBox = BigBox(fingerprint, new(h1, h1 * 11), h1 * 30, 13f);
-        _status.Location = new(h1, h1 * 14 + h1 / 2);
-        _status.Size = new(h1 * 30, h1 * 2);
+        var fpBox = BigBox(fingerprint, new(u, u * 11), u * 30, 13f);
+        _status.Location = new(u, u * 14 + u / 2);
+        _status.Size = new(u * 30, u * 2);
         var cancel = new XpButton
         {
             Text = "Anuluj",
             DialogResult = DialogResult.Cancel,
-            Size = new(h1 * 8, h1 * 2 + h1 / 2),
-            Location = new(h1 * 23, h1 * 17 + h1 / 2)
+            Size = new(u * 8, u * 2 + u / 2),
+            Location = new(u * 23, u * 17 + u / 2)
         };
         Body.Controls.AddRange([info, codeLabel, codeBox, fpLabel, fpBox, _status, cancel]);
         // Esc closes the dialog with Cancel, as the button does.
