@@ -77,8 +77,8 @@ public sealed class CallHost : IDisposable
         try
         {
             // Zapytanie o uchwyt wymusza powstanie HWND okna bez pokazywania formy.
-            ( ( Control )Window ).CreateControl();
-            _ = ( ( Control )Window ).Handle;
+            Window.CreateControl();
+            _ = Window.Handle;
             // Profil WebView2 i pliki strony w katalogu danych użytkownika, nie obok pliku exe.
             string data = Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "GGMessenger" );
             string calldir = Path.Combine( data, "callui" );

@@ -90,7 +90,7 @@ public static class E2E
             var dd = Mod(d - da);
             z3 = Mod(x1 * Mod(dd * dd));
             x2 = Mod(aa * bb);
-            z2 = Mod(e * Mod(aa + (BigInteger)121665 * e));
+            z2 = Mod(e * Mod(aa + 121665 * e));
         }
 
         if (swap == 1)
@@ -232,8 +232,7 @@ public static class E2E
         var ct = Ctr(enc, plain);
         // The tag covers the whole header and the ciphertext, so altering any entry, the sender id
         // or the count fails the check for every recipient.
-        var macFull = Hmac(Hmac(km, Encoding.UTF8.GetBytes("ggm-e2e1-mac")), header, ct);
-        var mac = macFull[..16];
+        var mac = Hmac(Hmac(km, Encoding.UTF8.GetBytes("ggm-e2e1-mac")), header, ct)[..16];
         return Prefix + Convert.ToBase64String([.. header, .. ct, .. mac]);
     }
 

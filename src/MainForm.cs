@@ -510,11 +510,10 @@ public class MainForm : XpForm
                 _ = RefreshGroups();
                 break;
             case "msg":
-                var ev = e;
                 // Messages are chained on the UI context, and Unwrap makes each link wait for the
                 // whole async HandleMessage (decryption, a possible group refresh). Messages are
                 // therefore shown strictly in arrival order, even when one takes longer.
-                _recvChain = _recvChain.ContinueWith(_ => HandleMessage(ev), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
+                _recvChain = _recvChain.ContinueWith(_ => HandleMessage(e), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
                 break;
         }
     }
