@@ -299,7 +299,7 @@ public class ChatForm : XpForm
     {
         if (Files.IsImageName(name))
             (data, name) = Files.PrepareImage(data, name);
-        if (data.Length > 8388608)
+        if (data.Length > Files.Limit)
         {
             MessageBox.Show(this, "Plik jest większy niż 8 MB.", "Gawędka");
             return;

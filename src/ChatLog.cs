@@ -388,8 +388,8 @@ sealed class ChatLog : ScrollableControl
                 if (m.Thumb != null) { g.DrawImage(m.Thumb, card); using (var b = new Pen(Color.FromArgb(172, 168, 153))) g.DrawRectangle(b, card.X, card.Y, card.Width - 1, card.Height - 1); }
                 else
                 {
-                    using (var b = new SolidBrush(Color.FromArgb(236, 233, 216))) g.FillRectangle(b, card);
-                    using (var p = new Pen(Color.FromArgb(127, 157, 185))) g.DrawRectangle(p, card.X, card.Y, card.Width - 1, card.Height - 1);
+                    using (var b = new SolidBrush(Xp.Body)) g.FillRectangle(b, card);
+                    using (var p = new Pen(Xp.TextBorder)) g.DrawRectangle(p, card.X, card.Y, card.Width - 1, card.Height - 1);
                     // Pictures show their download status after the label; other files show a
                     // prompt to open them.
                     var how = m.Att.IsImage ? (m.AttStatus != "" ? "zdjęcie: " + m.AttStatus : "zdjęcie") : "kliknij, aby otworzyć";

@@ -135,7 +135,7 @@ public static class E2ESession
             // and thirteen such members give 26, which exceeds the limit below.
             rs.AddRange(keys[n].Select(k => new E2E.Recipient(k.Kid, k.Pub)));
         }
-        if (rs.Count > 24) return (text, false); // bez sensu dla wiekszych grup
+        if (rs.Count > E2E.MaxEntries) return (text, false); // bez sensu dla wiekszych grup
         return (E2E.Seal(_kid, _priv, rs, Encoding.UTF8.GetBytes(text)), true);
     }
 

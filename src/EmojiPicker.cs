@@ -75,7 +75,7 @@ sealed class EmojiPicker : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics; var now = Environment.TickCount64;
-        using (var p = new Pen(Color.FromArgb(127, 157, 185))) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
+        using (var p = new Pen(Xp.TextBorder)) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
         for (int i = 0; i < Emoji.All.Count; i++)
         {
             // Same layout as IndexAt.

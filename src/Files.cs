@@ -15,7 +15,7 @@ namespace GGMessenger;
 public static class Files
 {
     const int Chunk = 256 * 1024;
-    const int Limit = 8388608;      // ten sam limit, który sprawdza ChatForm
+    public const int Limit = 8388608;      // ten sam limit, który sprawdza ChatForm
     const int MaxSide = 2048;
 
     public static bool IsImageName(string name) =>
