@@ -243,12 +243,14 @@ public class ChatForm : XpForm
         if (_unread) { _unread = false; UpdateTitle(); }
     }
 
+    /// <summary>Odbiorcy treści: rozmówca albo pozostali członkowie grupy.</summary>
+    private IReadOnlyList<long> Recipients => _peer > 0 ? new long[] { _peer } : (_groupMembers?.Invoke() ?? Array.Empty<long>());
+
     /// <summary>Szyfruje, pokazuje w czacie i wysyła przez serwer.</summary>
     private async Task Transmit(string text, long cid)
     {
         _log.Add("Ja", true, text, DateTime.Now, cid); // pojawia się od razu; ✔ gdy serwer odbierze
-        IReadOnlyList<long> recipients = _peer > 0 ? new long[] { _peer } : (_groupMembers?.Invoke() ?? Array.Empty<long>());
-        var (body, secure) = await E2ESession.SealFor(_conn, recipients, text);
+        var (body, secure) = await E2ESession.SealFor(_conn, Recipients, text);
         _log.SetSecure(cid, secure);
         var r = await _conn.CallAsync(new Dictionary<string, object?> { ["cmd"] = "msg", ["to"] = _peer, ["body"] = body, ["cid"] = cid });
         if (!J.Ok(r)) _log.Add("Błąd", false, "Nie wysłano: " + J.Str(r, "err"), DateTime.Now);
@@ -311,7 +313,7 @@ public class ChatForm : XpForm
             byte[] plain = data;
             string keyTok = "";
             // gdy rozmówca ma klucze: zawartość pliku wychodzi zaszyfrowana, klucz dojeżdża razem z załącznikiem
-            if (await E2ESession.HasKeys(_conn, _peer > 0 ? new long[] { _peer } : (_groupMembers?.Invoke() ?? Array.Empty<long>())))
+            if (await E2ESession.HasKeys(_conn, Recipients))
             {
                 var fk = E2E.NewFileKey();
                 data = E2E.SealFile(fk, plain);
